@@ -93,12 +93,91 @@ namespace DDDProject.Aspects.Tests
         }
 
         [Fact]
+        public void NullFieldReadsAsTheResolvedComponentOnce()
+        {
+            _container.Register(Component.For<Part>().LifestyleTransient());
+            var part = Read("Part");
+            Assert.IsType<Part>(part);
+            Assert.Same(part, _service.Part);
+            Assert.Same(part, Read("Part"));
+        }
+
+        [Fact]
+        public void FilledFieldReadsAsItsValueWithoutTheContainer()
+        {
+            Assert.Equal("filled", Read("Filled"));
+        }
+
+        [Fact]
+        public void UnregisteredFieldTypeIsNamed()
+        {
+            var e = Assert.Throws<InvalidOperationException>(() => Read("Missing"));
+            Assert.Contains("System.IDisposable", e.Message);
+        }
+
+        [Fact]
         public void UnitOfWorkReturnsTheValueAndCommits()
         {
             ITransaction transaction = null;
             Assert.Equal(42, Invoke(_service.Run, t => { transaction = t; return 42; }));
             Assert.Equal(TransactionStatus.Committed, transaction.Status);
             Assert.Null(CastleUtils.GetTransactionManager().CurrentTransaction);
+        }
+
+        [Fact]
+        public void UnitOfWorkRollsBackWhenMarkedRollbackOnlyOrWhenTheMethodThrows()
+        {
+            ITransaction marked = null, failed = null;
+            Invoke(_service.Run, t => { (marked = t).SetRollbackOnly(); return null; });
+            Assert.Throws<ApplicationException>(() => Invoke(_service.Run, t => { failed = t; throw new ApplicationException(); }));
+            Assert.Equal(TransactionStatus.RolledBack, marked.Status);
+            Assert.Equal(TransactionStatus.RolledBack, failed.Status);
+        }
+
+        [Fact]
+        public void NotSupportedRunsWithoutTransaction()
+        {
+            Assert.Equal(7, Invoke(_service.RunUnsupported, t => t == null ? 7 : 0));
+        }
+
+        [Fact]
+        public void RequiresNewInsideAnotherUnitOfWorkGetsItsOwnSerializableTransaction()
+        {
+            ITransaction outer = null, inner = null;
+            Invoke(_service.Run, t => { outer = t; return Invoke(_service.RunNew, n => inner = n); });
+            Assert.NotSame(outer, inner);
+            Assert.Equal(IsolationMode.Serializable, inner.IsolationMode);
+            Assert.Equal(TransactionStatus.Committed, outer.Status);
+        }
+
+        [Fact]
+        public void FailedCommitReachesTheCallerAsItIs()
+        {
+            Assert.Throws<TransactionException>(() => Invoke(_service.Run, t => { t.Rollback(); return null; }));
+        }
+
+        [Fact]
+        public void MissingContainerOrTransactionManagerThrows()
+        {
+            CallContext.SetData(CastleUtils.CONTAINER_STORAGE_KEY, "no container");
+            Assert.Throws<InvalidOperationException>(() => CastleUtils.GetWindsorContainer());
+            CallContext.FreeNamedDataSlot(CastleUtils.CONTAINER_STORAGE_KEY);
+            Assert.Throws<InvalidOperationException>(() => CastleUtils.GetWindsorContainer());
+            CallContext.SetData(CastleUtils.CONTAINER_STORAGE_KEY, new WindsorContainer());
+            Assert.Throws<InvalidOperationException>(() => CastleUtils.GetTransactionManager());
+        }
+
+        [Fact]
+        public void InsideARequestTheContainerIsTheApplications()
+        {
+            var application = new Application { Container = new WindsorContainer() };
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+            HttpContext.Current.ApplicationInstance = application;
+            Assert.Same(application.Container, CastleUtils.GetWindsorContainer());
+            application.Container = null;
+            Assert.Throws<InvalidOperationException>(() => CastleUtils.GetWindsorContainer());
+            HttpContext.Current.ApplicationInstance = new HttpApplication();
+            Assert.Throws<InvalidOperationException>(() => CastleUtils.GetWindsorContainer());
         }
     }
 }
