@@ -109,14 +109,13 @@ namespace DDDProject.Aspects
                 return;
             }
 
-            transaction.Begin();
-
             // Set once Rollback has been called, so the TargetInvocationException handler does not
             // roll back a second time.
             bool needRollback = false;
 
             try
             {
+                transaction.Begin();
                 eventArgs.Proceed();
 
                 // If the transaction was set as "RollBackOnly", it is rolled back.
@@ -136,8 +135,8 @@ namespace DDDProject.Aspects
             }
             catch (TransactionException transEx)
             {
-                // Failures from Commit or Rollback are logged and rethrown as they are; no further
-                // rollback is attempted.
+                // Failures from Begin, Commit or Rollback are logged and rethrown as they are; no
+                // further rollback is attempted.
                 if (logger.IsFatalEnabled)
                 {
                     logger.Fatal("Fatal error during transaction processing", transEx);
@@ -162,7 +161,8 @@ namespace DDDProject.Aspects
             }
             finally
             {
-                // Runs on every path after Begin: commit, rollback and rethrow.
+                // Runs on every path once the transaction is created: commit, rollback, a failed
+                // Begin and rethrow.
                 manager.Dispose(transaction);
             }
         }

@@ -59,6 +59,31 @@ namespace DDDProject.Aspects.Tests
         }
     }
 
+    /// <summary>
+    /// Hands out transactions already begun, so that the aspect's own Begin fails.
+    /// </summary>
+    public class BegunTransactionManager : ITransactionManager
+    {
+        private readonly DefaultTransactionManager _manager = new DefaultTransactionManager();
+
+        public ITransaction CurrentTransaction
+        {
+            get { return _manager.CurrentTransaction; }
+        }
+
+        public ITransaction CreateTransaction(Castle.Services.Transaction.TransactionMode transactionMode, IsolationMode isolationMode, bool distributedTransaction)
+        {
+            ITransaction transaction = _manager.CreateTransaction(transactionMode, isolationMode, distributedTransaction);
+            transaction.Begin();
+            return transaction;
+        }
+
+        public void Dispose(ITransaction transaction)
+        {
+            _manager.Dispose(transaction);
+        }
+    }
+
     public class AspectTests : IDisposable
     {
         private readonly WindsorContainer _container = new WindsorContainer();
@@ -151,9 +176,13 @@ namespace DDDProject.Aspects.Tests
         }
 
         [Fact]
-        public void FailedCommitReachesTheCallerAsItIs()
+        public void FailedBeginOrCommitReachesTheCallerAsItIs()
         {
             Assert.Throws<TransactionException>(() => Invoke(_service.Run, t => { t.Rollback(); return null; }));
+            var manager = new BegunTransactionManager();
+            _container.Register(Component.For<ITransactionManager>().Instance(manager).IsDefault());
+            Assert.Throws<TransactionException>(() => Invoke(_service.Run, t => null));
+            Assert.Null(manager.CurrentTransaction);
         }
 
         [Fact]
