@@ -111,7 +111,7 @@ namespace DDDProject.Aspects
 
             // Set once Rollback has been called, so the TargetInvocationException handler does not
             // roll back a second time.
-            bool needRollback = false;
+            bool rolledBack = false;
 
             try
             {
@@ -124,7 +124,7 @@ namespace DDDProject.Aspects
                     // A method can force a rollback without throwing by marking the transaction
                     // rollback-only.
                     logger.DebugFormat("Rolling back transaction {0}", transaction.GetHashCode());
-                    needRollback = true;
+                    rolledBack = true;
                     transaction.Rollback();
                 }
                 else
@@ -146,7 +146,7 @@ namespace DDDProject.Aspects
             catch (TargetInvocationException e)
             {
                 // The method's exceptions arrive wrapped in TargetInvocationException.
-                if (!needRollback)
+                if (!rolledBack)
                 {
                     logger.DebugFormat("Rolling back transaction {0} due to exception on method {2}.{1}",
                                        transaction.GetHashCode(),
