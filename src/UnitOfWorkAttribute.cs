@@ -59,7 +59,7 @@ namespace DDDProject.Aspects
                 case IsolationLevel.Serializable:
                     _isolationMode = IsolationMode.Serializable;
                     break;
-                case Transactions.IsolationLevel.Unspecified:
+                case IsolationLevel.Unspecified:
                     _isolationMode = IsolationMode.Unspecified;
                     break;
                 default:

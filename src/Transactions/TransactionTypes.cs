@@ -11,7 +11,7 @@ namespace DDDProject.Aspects.Transactions
         Serializable,
         Chaos,
         Unspecified
-    } ;
+    }
 
     public enum TransactionMode
     {
